@@ -97,9 +97,10 @@ namespace RALLAZO
 
                     if (rc.MsgToShow != "")
                     {
-                        // Runs on the receive thread, not the UI thread; the message is cleared
-                        // afterwards so the same alert is not shown again for the next datagram.
-                        SetStatusBarText(rc.MsgTitle, rc.MsgToShow, rc.MsgType, 100000);
+                        // Runs on the receive thread, so the balloon is shown through the UI thread;
+                        // the message is cleared afterwards so the same alert is not shown again for
+                        // the next datagram.
+                        this.Invoke(new MethodInvoker(delegate { SetStatusBarText(rc.MsgTitle, rc.MsgToShow, rc.MsgType, 100000); }));
                         rc.MsgToShow = "";
                     }
                 }
@@ -369,9 +370,11 @@ namespace RALLAZO
 
         private void Form1_Load(object sender, EventArgs e)
         {
+            rc = new RemoteControl();
             this.avaliableClientsTableAdapter.Fill(this.arpClientDataSet.AvaliableClients);
             listClients.SelectedIndex = -1;
-            rc = new RemoteControl();
+            // Mono raises no SelectedIndexChanged for this -1, so the details Fill showed stay.
+            txtInfo.Clear();
             eventArp = new ArpEvent();
             // Must run before the socket is opened, since LocalPort comes from the config.
             rc.ReadConfig();//load config include snp and port
