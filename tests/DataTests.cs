@@ -21,6 +21,5 @@ namespace RALLAZO.Tests
             Assert.Single(dataSet.AvaliableClients.Rows);
             Assert.Equal("10.0.0.2", dataSet.AvaliableClients.Rows[0]["ClientIP"]);
         }
-
     }
 }
