@@ -72,6 +72,8 @@ namespace RALLAZO
             }
             if (disposing && (components != null))
             {
+                // Mono's NotifyIcon is not added to components; left to its finalizer, it can hang the exit.
+                notifyMessage.Dispose();
                 components.Dispose();
             }
             base.Dispose(disposing);

@@ -122,7 +122,11 @@ namespace RALLAZO.Tests
             });
             Assert.True(visible);
 
+            // A tray icon left to its finalizer can hang the process's exit.
+            bool released = false;
+            server.Get<NotifyIcon>("notifyMessage").Disposed += (s, e) => released = true;
             server.Dispose();
+            Assert.True(released);
             new UdpClient(RunningServer.Port).Close();
         }
     }
