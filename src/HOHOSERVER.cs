@@ -183,7 +183,7 @@ namespace RALLAZO
         private System.Windows.Forms.Button btnList;
         private System.Windows.Forms.Button btnMini;
         private System.Windows.Forms.Button btnDetail;
-        private System.Windows.Forms.Button btmConfig;
+        private System.Windows.Forms.Button btnConfig;
         private System.Windows.Forms.GroupBox groupBox3;
         private System.Windows.Forms.GroupBox groupBox2;
         private System.Windows.Forms.GroupBox groupBox1;
@@ -201,7 +201,7 @@ namespace RALLAZO
             this.eventLog = new System.Diagnostics.EventLog();
             this.btnList = new System.Windows.Forms.Button();
             this.btnMini = new System.Windows.Forms.Button();
-            this.btmConfig = new System.Windows.Forms.Button();
+            this.btnConfig = new System.Windows.Forms.Button();
             this.btnDetail = new System.Windows.Forms.Button();
             this.groupBox1 = new System.Windows.Forms.GroupBox();
             this.groupBox2 = new System.Windows.Forms.GroupBox();
@@ -284,15 +284,15 @@ namespace RALLAZO
             this.btnMini.UseVisualStyleBackColor = true;
             this.btnMini.Click += new System.EventHandler(this.btnMini_Click);
             // 
-            // btmConfig
+            // btnConfig
             // 
-            this.btmConfig.Location = new System.Drawing.Point(6, 78);
-            this.btmConfig.Name = "btmConfig";
-            this.btmConfig.Size = new System.Drawing.Size(99, 23);
-            this.btmConfig.TabIndex = 4;
-            this.btmConfig.Text = "配置";
-            this.btmConfig.UseVisualStyleBackColor = true;
-            this.btmConfig.Visible = false;
+            this.btnConfig.Location = new System.Drawing.Point(6, 78);
+            this.btnConfig.Name = "btnConfig";
+            this.btnConfig.Size = new System.Drawing.Size(99, 23);
+            this.btnConfig.TabIndex = 4;
+            this.btnConfig.Text = "配置";
+            this.btnConfig.UseVisualStyleBackColor = true;
+            this.btnConfig.Visible = false;
             // 
             // btnDetail
             // 
@@ -328,7 +328,7 @@ namespace RALLAZO
             // 
             this.groupBox3.Controls.Add(this.btnList);
             this.groupBox3.Controls.Add(this.btnMini);
-            this.groupBox3.Controls.Add(this.btmConfig);
+            this.groupBox3.Controls.Add(this.btnConfig);
             this.groupBox3.Controls.Add(this.btnDetail);
             this.groupBox3.Location = new System.Drawing.Point(312, 8);
             this.groupBox3.Name = "groupBox3";
