@@ -181,7 +181,7 @@ namespace RALLAZO
         private System.Windows.Forms.NotifyIcon notifyMessage;
         private System.Diagnostics.EventLog eventLog;
         private System.Windows.Forms.Button btnList;
-        private System.Windows.Forms.Button btnMini;
+        private System.Windows.Forms.Button btnExit;
         private System.Windows.Forms.Button btnDetail;
         private System.Windows.Forms.Button btnConfig;
         private System.Windows.Forms.GroupBox groupBox3;
@@ -200,7 +200,7 @@ namespace RALLAZO
             this.notifyMessage = new System.Windows.Forms.NotifyIcon(this.components);
             this.eventLog = new System.Diagnostics.EventLog();
             this.btnList = new System.Windows.Forms.Button();
-            this.btnMini = new System.Windows.Forms.Button();
+            this.btnExit = new System.Windows.Forms.Button();
             this.btnConfig = new System.Windows.Forms.Button();
             this.btnDetail = new System.Windows.Forms.Button();
             this.groupBox1 = new System.Windows.Forms.GroupBox();
@@ -274,15 +274,15 @@ namespace RALLAZO
             this.btnList.UseVisualStyleBackColor = true;
             this.btnList.Click += new System.EventHandler(this.btnList_Click);
             // 
-            // btnMini
+            // btnExit
             // 
-            this.btnMini.Location = new System.Drawing.Point(6, 49);
-            this.btnMini.Name = "btnMini";
-            this.btnMini.Size = new System.Drawing.Size(99, 23);
-            this.btnMini.TabIndex = 3;
-            this.btnMini.Text = "退出程序";
-            this.btnMini.UseVisualStyleBackColor = true;
-            this.btnMini.Click += new System.EventHandler(this.btnMini_Click);
+            this.btnExit.Location = new System.Drawing.Point(6, 49);
+            this.btnExit.Name = "btnExit";
+            this.btnExit.Size = new System.Drawing.Size(99, 23);
+            this.btnExit.TabIndex = 3;
+            this.btnExit.Text = "退出程序";
+            this.btnExit.UseVisualStyleBackColor = true;
+            this.btnExit.Click += new System.EventHandler(this.btnExit_Click);
             // 
             // btnConfig
             // 
@@ -327,7 +327,7 @@ namespace RALLAZO
             // groupBox3
             // 
             this.groupBox3.Controls.Add(this.btnList);
-            this.groupBox3.Controls.Add(this.btnMini);
+            this.groupBox3.Controls.Add(this.btnExit);
             this.groupBox3.Controls.Add(this.btnConfig);
             this.groupBox3.Controls.Add(this.btnDetail);
             this.groupBox3.Location = new System.Drawing.Point(312, 8);
@@ -410,7 +410,7 @@ namespace RALLAZO
             ReLoadClients();
         }
 
-        private void btnMini_Click(object sender, EventArgs e)
+        private void btnExit_Click(object sender, EventArgs e)
         {
             closeProgram = true;
             this.Close();

@@ -90,7 +90,7 @@ namespace RALLAZO.Tests
         /// </summary>
         public void Dispose()
         {
-            Form.BeginInvoke((Action)(() => { Form.Show(); Get<Button>("btnMini").PerformClick(); }));
+            Form.BeginInvoke((Action)(() => { Form.Show(); Get<Button>("btnExit").PerformClick(); }));
             Assert.True(ui.Join(20000));
         }
 
