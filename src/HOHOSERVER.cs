@@ -61,7 +61,7 @@ namespace RALLAZO
             {
                 // The worker threads loop forever and are not background threads, so they must be
                 // aborted here or the process stays alive after the form is gone; a failure before
-                // Form1_Load ran is swallowed.
+                // HOHOSERVER_Load ran is swallowed.
                 startServer.Abort();
                 autoOldDisable.Abort();
                 server.Server.Close();
@@ -352,7 +352,7 @@ namespace RALLAZO
             this.Name = "HOHOSERVER";
             this.Text = "Sting ARP 服务端 V1.00";
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.HOHOSERVER_FormClosing);
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.HOHOSERVER_Load);
             ((System.ComponentModel.ISupportInitialize)(this.avaliableClientsBindingSource)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.arpClientDataSet)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.eventLog)).EndInit();
@@ -370,7 +370,7 @@ namespace RALLAZO
             InitializeComponent();
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void HOHOSERVER_Load(object sender, EventArgs e)
         {
             rc = new RemoteControl();
             this.avaliableClientsTableAdapter.Fill(this.arpClientDataSet.AvaliableClients);
