@@ -428,7 +428,7 @@ namespace RALLAZO
             // Only a user close without closeProgram set is cancelled and turned into a hide, so
             // the window close box keeps the server in the tray; the exit button sets the flag
             // first so its Close goes through.
-            if (e.CloseReason.ToString() == "UserClosing"&&!closeProgram)
+            if (e.CloseReason == CloseReason.UserClosing&&!closeProgram)
             {
                 e.Cancel = true;
                 this.Hide();
