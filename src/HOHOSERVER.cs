@@ -139,7 +139,7 @@ namespace RALLAZO
         /// <summary>
         /// 设置状态栏信息.
         /// </summary>
-        /// <param name="tempstring">状态栏字符串</param>
+        /// <param name="tempString">状态栏字符串</param>
         /// <param name="ttime">状态栏动画停留时间</param>
         public void SetStatusBarText(string title, string tempString, string iconType, int ttime)
         {
