@@ -6,7 +6,7 @@ using Xunit;
 namespace RALLAZO.Tests
 {
     /// <summary>
-    /// The jobs, through the running form and datagrams sent to its port.
+    /// What a user does, through the running form and datagrams sent to its port.
     /// </summary>
     public class ServerTests
     {
